@@ -1,0 +1,9 @@
+#!/usr/bin/env bash
+# Starts ValriTro on this machine: builds it, then runs it under Mono with the stand-ins from stubs/,
+# on the current DISPLAY, or under Xvfb when there is none. TRIPLE_USER_DATA and TRIPLE_LOCAL_DIR pass through.
+set -eu
+here=$(cd "$(dirname "$0")" && pwd)
+dotnet build "$here/../src" -nologo -v q
+exe="$here/../src/bin/Debug/net48/ValriTro.exe"
+if [ -n "${DISPLAY:-}" ]; then exec mono "$exe" "$@"; fi
+exec xvfb-run -a -s "-screen 0 1400x900x24" mono "$exe" "$@"

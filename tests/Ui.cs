@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.WinForms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ValriTro.Tests
+{
+    /// <summary>Runs MainForm as the program does, on its own data folders, answering its dialogs.</summary>
+    internal static class Ui
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "valritro-tests-" + Guid.NewGuid().ToString("N"));
+
+        // Paths reads these once: set them before it is first touched.
+        static Ui()
+        {
+            Environment.SetEnvironmentVariable("TRIPLE_USER_DATA", Path.Combine(Root, "user"));
+            Environment.SetEnvironmentVariable("TRIPLE_LOCAL_DIR", Path.Combine(Root, "local"));
+        }
+
+        public static void Reset()
+        {
+            foreach (string dir in new[] { Paths.UserData, Paths.Local })
+                if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        }
+
+        /// <summary>Starts a MainForm, runs body once it is shown, then closes it. Each modal dialog on
+        /// the way is answered in turn (Cancel when none is left); returns what the dialogs said.</summary>
+        public static List<string> Run(Func<MainForm, Task> body, params DialogResult[] answers)
+        {
+            List<string> said = new List<string>();
+            Exception error = null;
+            Thread t = new Thread(() =>
+            {
+                MainForm form = new MainForm();
+                Queue<DialogResult> queue = new Queue<DialogResult>(answers);
+                System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+                timer.Tick += (s, e) =>
+                {
+                    Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f.Modal);
+                    if (dialog == null) return;
+                    FieldInfo text = dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                    said.Add(text != null ? (string)text.GetValue(dialog) : dialog.Text);
+                    dialog.DialogResult = queue.Count > 0 ? queue.Dequeue() : DialogResult.Cancel;
+                };
+                timer.Start();
+                form.Shown += async (s, e) =>
+                {
+                    try { await body(form); }
+                    catch (Exception ex) { error = ex; }
+                    form.Close();
+                };
+                Application.Run(form);
+                timer.Dispose();
+            });
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+            t.Join();
+            if (error != null) throw new Exception("In the window: " + error.Message, error);
+            return said;
+        }
+
+        public static async Task Until(Func<bool> condition, int seconds = 20)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.Now > end) throw new TimeoutException("Waited " + seconds + " s in vain.");
+                await Task.Delay(50);
+            }
+        }
+
+        public static T Get<T>(object o, string field)
+        {
+            return (T)o.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+        }
+
+        public static object Call(object o, string method, params object[] args)
+        {
+            MethodInfo m = o.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static);
+            return m.Invoke(m.IsStatic ? null : o, args);
+        }
+
+        public static Task CallAsync(object o, string method, params object[] args)
+        {
+            return (Task)Call(o, method, args);
+        }
+
+        public static WebView2 Web(MainForm form)
+        {
+            return Get<WebView2>(form, "web");
+        }
+
+        /// <summary>The address or page title the view shows now.</summary>
+        public static string Shown(MainForm form)
+        {
+            return Web(form).CoreWebView2 == null ? null : Web(form).CoreWebView2.DocumentTitle;
+        }
+
+        /// <summary>Clicks the page's button whose text starts with text, as a user would.</summary>
+        public static void Click(MainForm form, string text)
+        {
+            Button b = Controls(Web(form)).OfType<Button>().First(c => c.Text.StartsWith(text));
+            b.PerformClick();
+        }
+
+        private static IEnumerable<Control> Controls(Control parent)
+        {
+            foreach (Control c in parent.Controls)
+            {
+                yield return c;
+                foreach (Control d in Controls(c)) yield return d;
+            }
+        }
+    }
+}
