@@ -1,8 +1,10 @@
 #!/usr/bin/env bash
 # Starts ValriTro on this machine: builds it, then runs it under Mono with the stand-ins from stubs/,
 # on the current DISPLAY, or under Xvfb when there is none. TRIPLE_USER_DATA and TRIPLE_LOCAL_DIR pass through.
+# The valritro.example stand-in is started first (stubs/server/setup.sh, as root).
 set -eu
 here=$(cd "$(dirname "$0")" && pwd)
+bash "$here/server/setup.sh"
 dotnet build "$here/../src" -nologo -v q
 exe="$here/../src/bin/Debug/net48/ValriTro.exe"
 if [ -n "${DISPLAY:-}" ]; then exec mono "$exe" "$@"; fi

@@ -16,9 +16,9 @@ namespace ValriTro.Tests
         {
             Ui.Run(async form =>
             {
-                await Ui.Until(() => Ui.Shown(form) == "");
+                await Ui.Until(() => (Ui.Page(form) ?? "").Contains("How do you want"));
                 Ui.Click(form, "Use ValriTro online");
-                Assert.Equal("https://valritro.example/dashboard", Ui.Shown(form));
+                Assert.Equal("https://valritro.example/dashboard", Ui.Page(form));
             });
             Dictionary<string, object> config = Json.Load(Paths.Config);
             Assert.Equal("cloud", Json.Str(config, "mode"));
@@ -31,8 +31,8 @@ namespace ValriTro.Tests
             Json.Save(Paths.Config, new Dictionary<string, object> { { "mode", "cloud" }, { "cloudUrl", "http://evil.example" } });
             Ui.Run(async form =>
             {
-                await Ui.Until(() => Ui.Shown(form) != null);
-                Assert.Equal("https://valritro.example/dashboard", Ui.Shown(form));
+                await Ui.Until(() => Ui.Page(form) != null);
+                Assert.Equal("https://valritro.example/dashboard", Ui.Page(form));
             });
         }
 
@@ -42,10 +42,10 @@ namespace ValriTro.Tests
             Json.Save(Paths.Config, new Dictionary<string, object> { { "mode", "cloud" } });
             List<string> said = Ui.Run(async form =>
             {
-                await Ui.Until(() => Ui.Shown(form) != null);
+                await Ui.Until(() => Ui.Page(form) != null);
                 await Ui.CallAsync(form, "SwitchMode");
                 Assert.Equal("cloud", Ui.Get<string>(form, "mode"));
-                Assert.Equal("https://valritro.example/dashboard", Ui.Shown(form));
+                Assert.Equal("https://valritro.example/dashboard", Ui.Page(form));
             }, DialogResult.No);
             Assert.StartsWith("Keep data on this computer instead?", Assert.Single(said));
             Assert.Equal("cloud", Json.Str(Json.Load(Paths.Config), "mode"));
@@ -56,7 +56,7 @@ namespace ValriTro.Tests
         {
             Ui.Run(async form =>
             {
-                await Ui.Until(() => Ui.Shown(form) != null);
+                await Ui.Until(() => Ui.Page(form) != null);
                 for (int i = 0; i < 30; i++) Ui.Call(form, "Zoom", 0.1);
                 Assert.Equal(2.5, Ui.Web(form).ZoomFactor, 6);
                 for (int i = 0; i < 30; i++) Ui.Call(form, "Zoom", -0.1);
@@ -69,7 +69,7 @@ namespace ValriTro.Tests
         {
             Ui.Run(async form =>
             {
-                await Ui.Until(() => Ui.Shown(form) != null);
+                await Ui.Until(() => Ui.Page(form) != null);
                 Ui.Call(form, "OnPageMessage", null, new CoreWebView2WebMessageReceivedEventArgs("https://evil.example/", "online"));
                 Assert.Null(Ui.Get<string>(form, "mode"));
                 Assert.False(File.Exists(Paths.Config));
@@ -94,14 +94,14 @@ namespace ValriTro.Tests
             Json.Save(Paths.LiteSettings, new Dictionary<string, object> { { "window", new Dictionary<string, object> { { "x", 100 }, { "y", 50 }, { "w", 1000 }, { "h", 700 } } } });
             Ui.Run(async form =>
             {
-                await Ui.Until(() => Ui.Shown(form) != null);
+                await Ui.Until(() => Ui.Page(form) != null);
                 Assert.Equal(new Rectangle(100, 50, 1000, 700), form.Bounds);
                 form.Bounds = new Rectangle(20000, 20000, 1000, 700);
             });
             Assert.Equal("20000", Json.Str(Json.Obj(Json.Load(Paths.LiteSettings), "window"), "x"));
             Ui.Run(async form =>
             {
-                await Ui.Until(() => Ui.Shown(form) != null);
+                await Ui.Until(() => Ui.Page(form) != null);
                 Rectangle area = Screen.PrimaryScreen.WorkingArea;
                 Assert.Equal(area.X + 40, form.Left);
                 Assert.Equal(area.Y + 30, form.Top);

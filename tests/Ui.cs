@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -18,14 +20,16 @@ namespace ValriTro.Tests
     {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "valritro-tests-" + Guid.NewGuid().ToString("N"));
 
-        // Paths reads these once: set them before it is first touched.
-        static Ui()
+        // Paths reads these once, and Mono may read them as soon as a method that names Paths is compiled:
+        // they are set here, before Clear() is first called.
+        public static void Reset()
         {
             Environment.SetEnvironmentVariable("TRIPLE_USER_DATA", Path.Combine(Root, "user"));
             Environment.SetEnvironmentVariable("TRIPLE_LOCAL_DIR", Path.Combine(Root, "local"));
+            Clear();
         }
 
-        public static void Reset()
+        private static void Clear()
         {
             foreach (string dir in new[] { Paths.UserData, Paths.Local })
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
@@ -37,7 +41,7 @@ namespace ValriTro.Tests
         {
             List<string> said = new List<string>();
             Exception error = null;
-            Thread t = new Thread(() =>
+            Job(() =>
             {
                 MainForm form = new MainForm();
                 Queue<DialogResult> queue = new Queue<DialogResult>(answers);
@@ -60,11 +64,30 @@ namespace ValriTro.Tests
                 Application.Run(form);
                 timer.Dispose();
             });
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start();
-            t.Join();
             if (error != null) throw new Exception("In the window: " + error.Message, error);
             return said;
+        }
+
+        // Mono posts async continuations only to the first thread that ran a message loop:
+        // every window of the tests runs on that one thread, in turn.
+        private static readonly BlockingCollection<Action> jobs = new BlockingCollection<Action>();
+        private static readonly Thread ui = StartUi();
+
+        private static Thread StartUi()
+        {
+            Thread t = new Thread(() => { foreach (Action job in jobs.GetConsumingEnumerable()) job(); }) { IsBackground = true };
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+            return t;
+        }
+
+        private static void Job(Action job)
+        {
+            using (ManualResetEventSlim done = new ManualResetEventSlim())
+            {
+                jobs.Add(() => { try { job(); } finally { done.Set(); } });
+                done.Wait();
+            }
         }
 
         public static async Task Until(Func<bool> condition, int seconds = 20)
@@ -84,8 +107,33 @@ namespace ValriTro.Tests
 
         public static object Call(object o, string method, params object[] args)
         {
-            MethodInfo m = o.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static);
+            MethodInfo m = (o as Type ?? o.GetType()).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static);
             return m.Invoke(m.IsStatic ? null : o, args);
+        }
+
+        public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
+        public static readonly string EngineZip = Path.Combine(Stubs, "server", "run", "engine.zip");
+
+        /// <summary>Has the valritro.example stand-in up with these versions, as .ci/run starts it.</summary>
+        public static void Server(string shell = "2.0.1", string engine = "1.0.0")
+        {
+            ProcessStartInfo psi = new ProcessStartInfo("bash", "\"" + Path.Combine(Stubs, "server", "setup.sh") + "\"") { UseShellExecute = false };
+            psi.EnvironmentVariables["VALRITRO_SHELL_VERSION"] = shell;
+            psi.EnvironmentVariables["VALRITRO_ENGINE_VERSION"] = engine;
+            using (Process p = Process.Start(psi))
+            {
+                p.WaitForExit();
+                Assert.Equal(0, p.ExitCode);
+            }
+        }
+
+        public static void StopServer()
+        {
+            using (Process p = Process.GetProcessById(int.Parse(File.ReadAllText(Path.Combine(Stubs, "server", "run", "server.pid")).Trim())))
+            {
+                p.Kill();
+                p.WaitForExit();
+            }
         }
 
         public static Task CallAsync(object o, string method, params object[] args)
@@ -98,10 +146,16 @@ namespace ValriTro.Tests
             return Get<WebView2>(form, "web");
         }
 
-        /// <summary>The address or page title the view shows now.</summary>
-        public static string Shown(MainForm form)
+        /// <summary>The text of the page the view shows now (an address it was sent to stands alone).</summary>
+        public static string Page(MainForm form)
         {
-            return Web(form).CoreWebView2 == null ? null : Web(form).CoreWebView2.DocumentTitle;
+            Label text = Controls(Web(form)).OfType<Label>().FirstOrDefault();
+            return text == null ? null : text.Text;
+        }
+
+        public static Task Engine(MainForm form)
+        {
+            return Until(() => (Page(form) ?? "").StartsWith("http://localhost:"));
         }
 
         /// <summary>Clicks the page's button whose text starts with text, as a user would.</summary>
