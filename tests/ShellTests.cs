@@ -91,7 +91,9 @@ namespace ValriTro.Tests
         [Fact]
         public void WindowBoundsAreSavedAndComeBackOnAScreen()
         {
-            Json.Save(Paths.LiteSettings, new Dictionary<string, object> { { "window", new Dictionary<string, object> { { "x", 100 }, { "y", 50 }, { "w", 1000 }, { "h", 700 } } } });
+            Dictionary<string, object> lite = Json.Load(Paths.LiteSettings);
+            lite["window"] = new Dictionary<string, object> { { "x", 100 }, { "y", 50 }, { "w", 1000 }, { "h", 700 } };
+            Json.Save(Paths.LiteSettings, lite);
             Ui.Run(async form =>
             {
                 await Ui.Until(() => Ui.Page(form) != null);

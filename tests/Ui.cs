@@ -24,6 +24,9 @@ namespace ValriTro.Tests
         // they are set here, before Clear() is first called.
         public static void Reset()
         {
+            string bin = Path.Combine(Stubs, "bin");
+            if (!Environment.GetEnvironmentVariable("PATH").StartsWith(bin))
+                Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
             Environment.SetEnvironmentVariable("TRIPLE_USER_DATA", Path.Combine(Root, "user"));
             Environment.SetEnvironmentVariable("TRIPLE_LOCAL_DIR", Path.Combine(Root, "local"));
             Clear();
@@ -33,18 +36,21 @@ namespace ValriTro.Tests
         {
             foreach (string dir in new[] { Paths.UserData, Paths.Local })
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            // The automatic update check of a closed window must not ask anything in a later test.
+            Json.Save(Paths.LiteSettings, new Dictionary<string, object> { { "lastUpdateCheck", DateTime.UtcNow.Ticks.ToString() } });
         }
 
         /// <summary>Starts a MainForm, runs body once it is shown, then closes it. Each modal dialog on
-        /// the way is answered in turn (Cancel when none is left); returns what the dialogs said.</summary>
-        public static List<string> Run(Func<MainForm, Task> body, params DialogResult[] answers)
+        /// the way is answered in turn (Cancel when none is left), a file dialog with a path; returns what the
+        /// dialogs said.</summary>
+        public static List<string> Run(Func<MainForm, Task> body, params object[] answers)
         {
             List<string> said = new List<string>();
             Exception error = null;
             Job(() =>
             {
                 MainForm form = new MainForm();
-                Queue<DialogResult> queue = new Queue<DialogResult>(answers);
+                Queue<object> queue = new Queue<object>(answers);
                 System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
                 timer.Tick += (s, e) =>
                 {
@@ -52,7 +58,15 @@ namespace ValriTro.Tests
                     if (dialog == null) return;
                     FieldInfo text = dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
                     said.Add(text != null ? (string)text.GetValue(dialog) : dialog.Text);
-                    dialog.DialogResult = queue.Count > 0 ? queue.Dequeue() : DialogResult.Cancel;
+                    object answer = queue.Count > 0 ? queue.Dequeue() : DialogResult.Cancel;
+                    FieldInfo owner = dialog.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance);
+                    if (answer is string)
+                    {
+                        FileDialog files = (FileDialog)owner.GetValue(dialog);
+                        ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(files)).Text = (string)answer;
+                        ((Button)typeof(FileDialog).GetField("openSaveButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(files)).PerformClick();
+                    }
+                    else dialog.DialogResult = (DialogResult)answer;
                 };
                 timer.Start();
                 form.Shown += async (s, e) =>
@@ -163,6 +177,25 @@ namespace ValriTro.Tests
         {
             Button b = Controls(Web(form)).OfType<Button>().First(c => c.Text.StartsWith(text));
             b.PerformClick();
+        }
+
+        /// <summary>Clicks the menu entry whose text starts with text.</summary>
+        public static void Menu(MainForm form, string text)
+        {
+            foreach (ToolStripMenuItem top in form.MainMenuStrip.Items)
+                foreach (ToolStripItem item in top.DropDownItems)
+                    if (item.Text.Replace("&", "").StartsWith(text)) { item.PerformClick(); return; }
+            throw new ArgumentException("No menu entry " + text);
+        }
+
+        public static string Sh(string command)
+        {
+            using (Process p = Process.Start(new ProcessStartInfo("sh", "-c '" + command + "'") { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return output;
+            }
         }
 
         private static IEnumerable<Control> Controls(Control parent)

@@ -210,7 +210,7 @@ namespace ValriTro
             OldApp.Entry old;
             try { old = OldApp.Find(); } catch { return; }
             if (old == null) return;
-            Dictionary<string, object> ls = Json.Load(Paths.LiteSettings);
+            Dictionary<string, object> ls = lite;
             if (Json.Str(ls, "oldAppDeclined") == old.Name) return;
 
             DialogResult r = MessageBox.Show(this,
