@@ -14,10 +14,9 @@ namespace ValriTro.Tests
 
         public OldAppTests()
         {
-            Ui.Reset();
+            Ui.Reset("local");
             Ui.Server();
             Directory.CreateDirectory(dir);
-            Json.Save(Paths.Config, new Dictionary<string, object> { { "mode", "local" } });
         }
 
         static void Key(string display, string uninstall, string quiet = null)

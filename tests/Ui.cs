@@ -21,23 +21,24 @@ namespace ValriTro.Tests
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "valritro-tests-" + Guid.NewGuid().ToString("N"));
 
         // Paths reads these once, and Mono may read them as soon as a method that names Paths is compiled:
-        // they are set here, before Clear() is first called.
-        public static void Reset()
+        // they are set here, before Clear() is first called. No test class's constructor names Paths.
+        public static void Reset(string mode = null)
         {
             string bin = Path.Combine(Stubs, "bin");
             if (!Environment.GetEnvironmentVariable("PATH").StartsWith(bin))
                 Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
             Environment.SetEnvironmentVariable("TRIPLE_USER_DATA", Path.Combine(Root, "user"));
             Environment.SetEnvironmentVariable("TRIPLE_LOCAL_DIR", Path.Combine(Root, "local"));
-            Clear();
+            Clear(mode);
         }
 
-        private static void Clear()
+        private static void Clear(string mode)
         {
             foreach (string dir in new[] { Paths.UserData, Paths.Local })
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
             // The automatic update check of a closed window must not ask anything in a later test.
             Json.Save(Paths.LiteSettings, new Dictionary<string, object> { { "lastUpdateCheck", DateTime.UtcNow.Ticks.ToString() } });
+            if (mode != null) Json.Save(Paths.Config, new Dictionary<string, object> { { "mode", mode } });
         }
 
         /// <summary>Starts a MainForm, runs body once it is shown, then closes it. Each modal dialog on
