@@ -12,7 +12,7 @@ namespace ValriTro.Tests
 
         internal static async System.Threading.Tasks.Task ChooseLocal(MainForm form)
         {
-            await Ui.Until(() => (Ui.Page(form) ?? "").Contains("How do you want"));
+            await Ui.Choice(form);
             Ui.Click(form, "Keep data on this computer");
             await Ui.Engine(form);
         }
@@ -32,7 +32,7 @@ namespace ValriTro.Tests
             byte[] zip = File.ReadAllBytes(Ui.EngineZip);
             Ui.Run(async form =>
             {
-                await Ui.Until(() => (Ui.Page(form) ?? "").Contains("How do you want"));
+                await Ui.Choice(form);
                 File.AppendAllText(Ui.EngineZip, "damaged");
                 try
                 {

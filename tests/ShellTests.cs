@@ -16,7 +16,7 @@ namespace ValriTro.Tests
         {
             Ui.Run(async form =>
             {
-                await Ui.Until(() => (Ui.Page(form) ?? "").Contains("How do you want"));
+                await Ui.Choice(form);
                 Ui.Click(form, "Use ValriTro online");
                 Assert.Equal("https://valritro.example/dashboard", Ui.Page(form));
             });

@@ -60,10 +60,9 @@ namespace ValriTro.Tests
                     FieldInfo text = dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
                     said.Add(text != null ? (string)text.GetValue(dialog) : dialog.Text);
                     object answer = queue.Count > 0 ? queue.Dequeue() : DialogResult.Cancel;
-                    FieldInfo owner = dialog.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance);
                     if (answer is string)
                     {
-                        FileDialog files = (FileDialog)owner.GetValue(dialog);
+                        FileDialog files = (FileDialog)dialog.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog);
                         ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(files)).Text = (string)answer;
                         ((Button)typeof(FileDialog).GetField("openSaveButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(files)).PerformClick();
                     }
@@ -166,6 +165,11 @@ namespace ValriTro.Tests
         {
             Label text = Controls(Web(form)).OfType<Label>().FirstOrDefault();
             return text == null ? null : text.Text;
+        }
+
+        public static Task Choice(MainForm form)
+        {
+            return Until(() => (Page(form) ?? "").Contains("How do you want"));
         }
 
         public static Task Engine(MainForm form)
