@@ -40,6 +40,7 @@ namespace ValriTro.Tests
                 await Ui.Engine(form);
                 Assert.Equal("old", File.ReadAllText(Path.Combine(Paths.PgData, "mine")));
                 Assert.False(File.Exists(Path.Combine(Paths.PgData, "new")));
+                Directory.Delete(Paths.EngineRoot, true); // as after a failed engine download: Restore gets it again
                 await Ui.CallAsync(form, "Restore");
                 await Ui.Engine(form);
             }, zip, DialogResult.Yes, DialogResult.OK, other, DialogResult.Yes, DialogResult.OK);

@@ -75,6 +75,11 @@ namespace ValriTro.Tests
                 await ChooseLocal(form);
                 Process.Start("pkill", "-P " + Ui.Get<Process>(form, "engine").Id).WaitForExit();
                 await Ui.Until(() => Ui.Page(form).Contains("The offline engine stopped unexpectedly."));
+                string script = Path.Combine(Paths.EngineRoot, "1.0.0", "engine", "engine.js"), good = File.ReadAllText(script);
+                File.WriteAllText(script, "throw new Error(\"broken\");");
+                Ui.Click(form, "Try again");
+                await Ui.Until(() => Ui.Page(form).Contains("The offline engine could not start."));
+                File.WriteAllText(script, good);
                 Ui.Click(form, "Try again");
                 await Ui.Engine(form);
                 engine = Ui.Get<Process>(form, "engine");

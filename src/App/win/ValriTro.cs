@@ -23,6 +23,7 @@ namespace ValriTro
         private Dictionary<string, object> lite;
         private string mode;
         private bool stoppingOnPurpose;
+        private bool engineFailed;
 
         public MainForm()
         {
@@ -447,6 +448,7 @@ namespace ValriTro
         private void RunEngine()
         {
             string dir = InstalledEngineDir();
+            engineFailed = false;
             Show(Pages.Status("Starting ValriTro…"));
             ProcessStartInfo psi = new ProcessStartInfo(
                 Path.Combine(dir, "node.exe"),
@@ -480,7 +482,7 @@ namespace ValriTro
             string url = Json.Str(msg, "url");
             string error = Json.Str(msg, "error");
             if (status != null && !engineReady) Script("stage(" + Json.Js(status) + ")");
-            if (error != null) Show(Pages.Error(error, true));
+            if (error != null) { engineFailed = true; Show(Pages.Error(error, true)); }
             if (url != null && url.StartsWith("http://localhost:"))
             {
                 engineReady = true;
@@ -494,6 +496,7 @@ namespace ValriTro
             engine = null;
             if (closing || stoppingOnPurpose) return;
             if (engineReady) Show(Pages.Error("The offline engine stopped unexpectedly.", true));
+            else if (!engineFailed) Show(Pages.Error("The offline engine could not start.", true));
             engineReady = false;
         }
 
@@ -599,7 +602,7 @@ namespace ValriTro
                     }
                     MessageBox.Show(this, "The restore failed: " + ex.Message + "\nYour data was left as it was.", "ValriTro", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
-                RunEngine();
+                await StartLocal();
             }
         }
 
