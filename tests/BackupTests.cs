@@ -73,7 +73,10 @@ namespace ValriTro.Tests
                 });
             }
             finally { System.Environment.SetEnvironmentVariable("PATH", path); }
-            Assert.Equal(new[] { Paths.Backups, Paths.Logs, Paths.Logs }, File.ReadAllLines(log));
+            // The three explorer.exe processes may write in any order.
+            string[] opened = File.ReadAllLines(log);
+            System.Array.Sort(opened, System.StringComparer.Ordinal);
+            Assert.Equal(new[] { Paths.Backups, Paths.Logs, Paths.Logs }, opened);
         }
     }
 }
