@@ -103,7 +103,7 @@ namespace ValriTro
             help.DropDownItems.Add(new ToolStripMenuItem("&About ValriTro", null, (s, e) =>
             {
                 MessageBox.Show(this,
-                    "ValriTro for Windows 2.0.1\n" + (mode == "local" ? "Data on this computer (" + Paths.PgData + ")" : "Online: https://valritro.example") + "\n\n© 2026 Northwind Labs",
+                    "ValriTro for Windows " + Program.Version + "\n" + (mode == "local" ? "Data on this computer (" + Paths.PgData + ")" : "Online: https://valritro.example") + "\n\n© 2026 Northwind Labs",
                     "About ValriTro", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }));
 
@@ -342,7 +342,7 @@ namespace ValriTro
         {
             using (WebClient wc = new WebClient())
             {
-                wc.Headers[HttpRequestHeader.UserAgent] = "ValriTro-Windows/2.0.1";
+                wc.Headers[HttpRequestHeader.UserAgent] = "ValriTro-Windows/" + Program.Version;
                 wc.Encoding = Encoding.UTF8;
                 string json = await wc.DownloadStringTaskAsync("https://valritro.example/downloads/windows/valritro-windows.json?t=" + DateTime.UtcNow.Ticks);
                 return Json.Parse(json);
@@ -365,7 +365,7 @@ namespace ValriTro
             Show(Pages.Download(size));
             using (WebClient wc = new WebClient())
             {
-                wc.Headers[HttpRequestHeader.UserAgent] = "ValriTro-Windows/2.0.1";
+                wc.Headers[HttpRequestHeader.UserAgent] = "ValriTro-Windows/" + Program.Version;
                 wc.DownloadProgressChanged += (s, e) =>
                     Script("progress(" + e.BytesReceived + "," + (e.TotalBytesToReceive > 0 ? e.TotalBytesToReceive : size) + ")");
                 await wc.DownloadFileTaskAsync(url, part);
@@ -650,9 +650,9 @@ namespace ValriTro
             Dictionary<string, object> shell = Json.Obj(m, "shell");
             string shellVersion = Json.Str(shell, "version");
             string shellUrl = Json.Str(shell, "url");
-            if (Newer(shellVersion, "2.0.1") && shellUrl != null && shellUrl.StartsWith("https://valritro.example/"))
+            if (Newer(shellVersion, Program.Version) && shellUrl != null && shellUrl.StartsWith("https://valritro.example/"))
             {
-                if (MessageBox.Show(this, "ValriTro " + shellVersion + " is available (you have 2.0.1).\n\nDownload the update now?",
+                if (MessageBox.Show(this, "ValriTro " + shellVersion + " is available (you have " + Program.Version + ").\n\nDownload the update now?",
                     "Update available", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
                     OpenExternal(shellUrl);
                 return;
@@ -678,7 +678,7 @@ namespace ValriTro
             }
             else if (interactive)
             {
-                MessageBox.Show(this, "You have the latest version (2.0.1" + (installed != null ? ", offline engine " + installed : "") + ").", "ValriTro", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show(this, "You have the latest version (" + Program.Version + (installed != null ? ", offline engine " + installed : "") + ").", "ValriTro", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
         }
 
