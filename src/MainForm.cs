@@ -20,7 +20,7 @@ namespace ValriTro
         private Process engine;
         private bool engineReady;
         private bool closing;
-        private Dictionary<string, object> lite;
+        private Dictionary<string, object> settings;
         private string mode;
         private bool stoppingOnPurpose;
         private bool engineFailed;
@@ -31,7 +31,7 @@ namespace ValriTro
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
             MinimumSize = new Size(900, 600);
             StartPosition = FormStartPosition.Manual;
-            lite = Json.Load(Paths.LiteSettings);
+            settings = Json.Load(Paths.Settings);
             LoadBounds();
             BuildMenu();
             web.Dock = DockStyle.Fill;
@@ -48,7 +48,7 @@ namespace ValriTro
 
         private void LoadBounds()
         {
-            Dictionary<string, object> w = Json.Obj(lite, "window");
+            Dictionary<string, object> w = Json.Obj(settings, "window");
             Rectangle r = new Rectangle(0, 0, 1280, 820);
             if (w != null)
             {
@@ -71,8 +71,8 @@ namespace ValriTro
         private void SaveBounds()
         {
             Rectangle r = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
-            lite["window"] = new Dictionary<string, object> { { "x", r.X }, { "y", r.Y }, { "w", r.Width }, { "h", r.Height }, { "max", (WindowState == FormWindowState.Maximized).ToString() } };
-            try { Json.Save(Paths.LiteSettings, lite); } catch { }
+            settings["window"] = new Dictionary<string, object> { { "x", r.X }, { "y", r.Y }, { "w", r.Width }, { "h", r.Height }, { "max", (WindowState == FormWindowState.Maximized).ToString() } };
+            try { Json.Save(Paths.Settings, settings); } catch { }
         }
 
         private void BuildMenu()
@@ -211,8 +211,7 @@ namespace ValriTro
             OldApp.Entry old;
             try { old = OldApp.Find(); } catch { return; }
             if (old == null) return;
-            Dictionary<string, object> ls = lite;
-            if (Json.Str(ls, "oldAppDeclined") == old.Name) return;
+            if (Json.Str(settings, "oldAppDeclined") == old.Name) return;
 
             DialogResult r = MessageBox.Show(this,
                 "The older " + old.Name + " app is still installed on this computer.\n\n"
@@ -221,8 +220,8 @@ namespace ValriTro
                 "ValriTro", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
             if (r != DialogResult.Yes)
             {
-                ls["oldAppDeclined"] = old.Name;
-                Json.Save(Paths.LiteSettings, ls);
+                settings["oldAppDeclined"] = old.Name;
+                Json.Save(Paths.Settings, settings);
                 return;
             }
             if (OldApp.Running())
@@ -633,7 +632,7 @@ namespace ValriTro
         {
             if (!interactive)
             {
-                string last = Json.Str(lite, "lastUpdateCheck");
+                string last = Json.Str(settings, "lastUpdateCheck");
                 long stamp;
                 if (long.TryParse(last, out stamp) && DateTime.UtcNow.Ticks - stamp < TimeSpan.FromHours(20).Ticks) return;
             }
@@ -644,8 +643,8 @@ namespace ValriTro
                 if (interactive) MessageBox.Show(this, "Could not reach valritro.example to check for updates.", "ValriTro", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
-            lite["lastUpdateCheck"] = DateTime.UtcNow.Ticks.ToString();
-            try { Json.Save(Paths.LiteSettings, lite); } catch { }
+            settings["lastUpdateCheck"] = DateTime.UtcNow.Ticks.ToString();
+            try { Json.Save(Paths.Settings, settings); } catch { }
 
             Dictionary<string, object> shell = Json.Obj(m, "shell");
             string shellVersion = Json.Str(shell, "version");

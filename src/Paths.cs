@@ -21,7 +21,7 @@ namespace ValriTro
 
         public static readonly string EngineRoot = Path.Combine(Local, "engine");
         public static readonly string WebData = Path.Combine(Local, "WebView2");
-        public static readonly string LiteSettings = Path.Combine(Local, "settings.json");
+        public static readonly string Settings = Path.Combine(Local, "settings.json");
 
         public static readonly string Config = Path.Combine(UserData, "config.json");
         public static readonly string PgData = Path.Combine(UserData, "pgdata");

@@ -91,16 +91,16 @@ namespace ValriTro.Tests
         [Fact]
         public void WindowBoundsAreSavedAndComeBackOnAScreen()
         {
-            Dictionary<string, object> lite = Json.Load(Paths.LiteSettings);
-            lite["window"] = new Dictionary<string, object> { { "x", 100 }, { "y", 50 }, { "w", 1000 }, { "h", 700 } };
-            Json.Save(Paths.LiteSettings, lite);
+            Dictionary<string, object> settings = Json.Load(Paths.Settings);
+            settings["window"] = new Dictionary<string, object> { { "x", 100 }, { "y", 50 }, { "w", 1000 }, { "h", 700 } };
+            Json.Save(Paths.Settings, settings);
             Ui.Run(async form =>
             {
                 await Ui.Until(() => Ui.Page(form) != null);
                 Assert.Equal(new Rectangle(100, 50, 1000, 700), form.Bounds);
                 form.Bounds = new Rectangle(20000, 20000, 1000, 700);
             });
-            Assert.Equal("20000", Json.Str(Json.Obj(Json.Load(Paths.LiteSettings), "window"), "x"));
+            Assert.Equal("20000", Json.Str(Json.Obj(Json.Load(Paths.Settings), "window"), "x"));
             Ui.Run(async form =>
             {
                 await Ui.Until(() => Ui.Page(form) != null);

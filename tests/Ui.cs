@@ -37,7 +37,7 @@ namespace ValriTro.Tests
             foreach (string dir in new[] { Paths.UserData, Paths.Local })
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
             // The automatic update check of a closed window must not ask anything in a later test.
-            Json.Save(Paths.LiteSettings, new Dictionary<string, object> { { "lastUpdateCheck", DateTime.UtcNow.Ticks.ToString() } });
+            Json.Save(Paths.Settings, new Dictionary<string, object> { { "lastUpdateCheck", DateTime.UtcNow.Ticks.ToString() } });
             if (mode != null) Json.Save(Paths.Config, new Dictionary<string, object> { { "mode", mode } });
         }
 

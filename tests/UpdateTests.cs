@@ -51,14 +51,14 @@ namespace ValriTro.Tests
         [Fact]
         public void TheAutomaticCheckRunsAtMostOnceIn20Hours()
         {
-            Json.Save(Paths.LiteSettings, new Dictionary<string, object> { { "lastUpdateCheck", DateTime.UtcNow.Ticks.ToString() } });
+            Json.Save(Paths.Settings, new Dictionary<string, object> { { "lastUpdateCheck", DateTime.UtcNow.Ticks.ToString() } });
             Ui.Server(shell: "2.1.0");
             try
             {
                 List<string> said = Ui.Run(async form =>
                 {
                     await Ui.CallAsync(form, "CheckUpdates", false);
-                    Ui.Get<Dictionary<string, object>>(form, "lite")["lastUpdateCheck"] = DateTime.UtcNow.AddHours(-21).Ticks.ToString();
+                    Ui.Get<Dictionary<string, object>>(form, "settings")["lastUpdateCheck"] = DateTime.UtcNow.AddHours(-21).Ticks.ToString();
                     await Ui.CallAsync(form, "CheckUpdates", false);
                 }, DialogResult.No);
                 Assert.StartsWith("ValriTro 2.1.0 is available", Assert.Single(said));
