@@ -142,7 +142,6 @@ namespace ValriTro
 
         private async Task Start()
         {
-            CoreWebView2Environment environment;
             try
             {
                 CoreWebView2Environment.GetAvailableBrowserVersionString(null, null);
@@ -158,7 +157,7 @@ namespace ValriTro
                 return;
             }
             Directory.CreateDirectory(Paths.WebData);
-            environment = await CoreWebView2Environment.CreateAsync(null, Paths.WebData, null);
+            CoreWebView2Environment environment = await CoreWebView2Environment.CreateAsync(null, Paths.WebData, null);
             await web.EnsureCoreWebView2Async(environment);
             CoreWebView2 core = web.CoreWebView2;
             core.Settings.AreDevToolsEnabled = Environment.GetEnvironmentVariable("TRIPLE_DEBUG") == "1";
@@ -173,14 +172,14 @@ namespace ValriTro
                 Text = string.IsNullOrEmpty(t) || t.StartsWith("http") ? "ValriTro" : t;
             };
             // Check for updates once, shortly after the window is up.
-            Timer t2 = new Timer();
-            t2.Interval = 20000;
-            t2.Tick += async (s, e) =>
+            Timer updateCheck = new Timer();
+            updateCheck.Interval = 20000;
+            updateCheck.Tick += async (s, e) =>
             {
-                t2.Stop();
+                updateCheck.Stop();
                 await CheckUpdates(false);
             };
-            t2.Start();
+            updateCheck.Start();
 
             Dictionary<string, object> config = Json.Load(Paths.Config);
             string saved = Json.Str(config, "mode");
@@ -636,8 +635,8 @@ namespace ValriTro
                 long stamp;
                 if (long.TryParse(last, out stamp) && DateTime.UtcNow.Ticks - stamp < TimeSpan.FromHours(20).Ticks) return;
             }
-            Dictionary<string, object> m;
-            try { m = await FetchManifest(); }
+            Dictionary<string, object> manifest;
+            try { manifest = await FetchManifest(); }
             catch
             {
                 if (interactive) MessageBox.Show(this, "Could not reach valritro.example to check for updates.", "ValriTro", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -646,7 +645,7 @@ namespace ValriTro
             settings["lastUpdateCheck"] = DateTime.UtcNow.Ticks.ToString();
             try { Json.Save(Paths.Settings, settings); } catch { }
 
-            Dictionary<string, object> shell = Json.Obj(m, "shell");
+            Dictionary<string, object> shell = Json.Obj(manifest, "shell");
             string shellVersion = Json.Str(shell, "version");
             string shellUrl = Json.Str(shell, "url");
             if (Newer(shellVersion, Program.Version) && shellUrl != null && shellUrl.StartsWith("https://valritro.example/"))
@@ -656,7 +655,7 @@ namespace ValriTro
                     OpenExternal(shellUrl);
                 return;
             }
-            Dictionary<string, object> eng = Json.Obj(m, "engine");
+            Dictionary<string, object> eng = Json.Obj(manifest, "engine");
             string engineVersion = Json.Str(eng, "version");
             string installed = InstalledEngineVersion();
             if (mode == "local" && installed != null && Newer(engineVersion, installed))
